@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using VisionCommon;
+using VisionCommon.VisionEnv;
 
 namespace MilCamera
 {

@@ -13,6 +13,7 @@ using System.Collections.Concurrent;
 using Aurora.Api.DataType;
 using VisionCommonUI;
 using Aurora.Api;
+using Buffer = Euresys.EGrabber.Buffer;
 
 namespace MilCamera
 {
@@ -793,7 +794,7 @@ namespace MilCamera
 
         public override int SetExposure(int exposureTime_ms)
         {
-            if (!IsConnected())
+            if (_eGrabber == null)
             {
                 return (int)eRetCode.R_NotConnedted;
             }
@@ -1305,6 +1306,23 @@ namespace MilCamera
         {
             try
             {
+                SetDisplay(cameraDisplay);
+
+                // One frame per child buffer at a rising exposure: 5, 10, 15 ms and so on.
+                var tempImg = CloneImageBuffer();
+                for (int i = 0; i < _ProcImages.Length; i++)
+                {
+                    SetExposure((i + 1) * 5);
+
+                    GrabSync(_MilCameraDisplay, ref tempImg);
+
+                    MilEnvironment.CopyImage((MIL_ID)tempImg, (MIL_ID)_ProcImages[i]);
+                }
+
+                // The child images are views of the parent, so the parent shows every child.
+                image = GetParentImage();
+
+                MilEnvironment.FreeImage(tempImg);
             }
             catch (Exception err)
             {
