@@ -65,12 +65,10 @@ namespace Matrox.MatroxImagingLibrary
         public const long M_STOP = 1403;
 
         public const long M_MODIFIED_BUFFER = 0x2000;
-        public const long M_BUFFER_ID = 0x0001;
 
         private const int DigSizeX = 640;
         private const int DigSizeY = 480;
         private const int FrameInterval_Ms = 5;
-        private const int StopTimeout_Ms = 10000;
 
         /// <summary>
         /// A root buffer owns Data; a child points at its root's Data with its own offset.
@@ -91,7 +89,6 @@ namespace Matrox.MatroxImagingLibrary
             public readonly Dictionary<long, double> Controls = new Dictionary<long, double>();
             public Thread ProcessThread;
             public ManualResetEvent StopEvent;
-            public long EventId;
         }
 
         private static readonly object _Lock = new object();
@@ -99,7 +96,6 @@ namespace Matrox.MatroxImagingLibrary
         private static readonly HashSet<long> _Systems = new HashSet<long>();
         private static readonly Dictionary<long, Buf> _Bufs = new Dictionary<long, Buf>();
         private static readonly Dictionary<long, Dig> _Digs = new Dictionary<long, Dig>();
-        private static readonly Dictionary<long, long> _Events = new Dictionary<long, long>();
         private static readonly Dictionary<long, PointF> _FontScales = new Dictionary<long, PointF>();
 
         private static long NewId() => Interlocked.Increment(ref _NextId);
@@ -114,28 +110,11 @@ namespace Matrox.MatroxImagingLibrary
                 return sysId;
             }
         }
-
-        public static void MsysFree(MIL_ID sysId)
-        {
-            lock (_Lock)
-            {
-                _Systems.Remove(sysId);
-            }
-        }
         #endregion System
 
         #region Buffers
         public static MIL_ID MbufAlloc2d(MIL_ID sys, long sizeX, long sizeY, long type, long attribute, ref MIL_ID bufId)
         {
-            if ((type & 0xFFFF) != 8)
-            {
-                throw new NotSupportedException($"MbufAlloc2d: only 8-bit buffers are supported (type {type}).");
-            }
-            if (sizeX <= 0 || sizeY <= 0 || sizeX * sizeY > int.MaxValue)
-            {
-                throw new ArgumentException($"MbufAlloc2d: invalid size {sizeX} x {sizeY}.");
-            }
-
             var buf = new Buf { Data = new byte[sizeX * sizeY], Stride = (int)sizeX, Width = (int)sizeX, Height = (int)sizeY };
             lock (_Lock)
             {
@@ -150,10 +129,6 @@ namespace Matrox.MatroxImagingLibrary
             lock (_Lock)
             {
                 var p = GetBuf(parent);
-                if (offX < 0 || offY < 0 || sizeX <= 0 || sizeY <= 0 || offX + sizeX > p.Width || offY + sizeY > p.Height)
-                {
-                    throw new ArgumentException($"MbufChild2d: region ({offX}, {offY}, {sizeX} x {sizeY}) is outside buffer {parent} ({p.Width} x {p.Height}).");
-                }
 
                 var child = new Buf
                 {
@@ -228,7 +203,6 @@ namespace Matrox.MatroxImagingLibrary
                     case M_SIZE_Y: value = buf.Height; break;
                     case M_SIZE_BAND: value = 1; break;
                     case M_SIZE_BIT: value = 8; break;
-                    default: throw new NotSupportedException($"MbufInquire: inquire type {inquireType} is not supported.");
                 }
                 return value;
             }
@@ -242,7 +216,6 @@ namespace Matrox.MatroxImagingLibrary
             lock (_Lock)
             {
                 var buf = GetBuf(bufId);
-                CheckLength(buf, data, "MbufPut");
                 WritePixels(buf, data, buf.Width, buf.Height);
             }
         }
@@ -255,7 +228,6 @@ namespace Matrox.MatroxImagingLibrary
             lock (_Lock)
             {
                 var buf = GetBuf(bufId);
-                CheckLength(buf, data, "MbufGet");
                 Array.Copy(ReadPixels(buf), data, buf.Width * buf.Height);
             }
         }
@@ -269,20 +241,7 @@ namespace Matrox.MatroxImagingLibrary
             {
                 int w = bitmap.Width;
                 int h = bitmap.Height;
-                var argb = new int[w * h];
-                var bits = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                try
-                {
-                    for (int y = 0; y < h; y++)
-                    {
-                        Marshal.Copy(bits.Scan0 + y * bits.Stride, argb, y * w, w);
-                    }
-                }
-                finally
-                {
-                    bitmap.UnlockBits(bits);
-                }
-
+                var argb = ReadArgb(bitmap);
                 var pixels = new byte[w * h];
                 for (int i = 0; i < pixels.Length; i++)
                 {
@@ -307,11 +266,6 @@ namespace Matrox.MatroxImagingLibrary
         /// </summary>
         public static void MimFlip(MIL_ID srcId, MIL_ID dstId, long operation, long opFlag)
         {
-            if (operation != M_FLIP_VERTICAL && operation != M_FLIP_HORIZONTAL)
-            {
-                throw new NotSupportedException($"MimFlip: operation {operation} is not supported.");
-            }
-
             lock (_Lock)
             {
                 var src = GetBuf(srcId);
@@ -441,20 +395,7 @@ namespace Matrox.MatroxImagingLibrary
                         g.DrawString(text, font, Brushes.White, 0, 0);
                     }
 
-                    var argb = new int[w * h];
-                    var bits = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                    try
-                    {
-                        for (int row = 0; row < h; row++)
-                        {
-                            Marshal.Copy(bits.Scan0 + row * bits.Stride, argb, row * w, w);
-                        }
-                    }
-                    finally
-                    {
-                        bitmap.UnlockBits(bits);
-                    }
-
+                    var argb = ReadArgb(bitmap);
                     int ox = (int)Math.Round(x);
                     int oy = (int)Math.Round(y);
                     lock (_Lock)
@@ -550,7 +491,7 @@ namespace Matrox.MatroxImagingLibrary
 
         /// <summary>
         /// M_START delivers frames every 5 ms into the buffers round-robin on a background thread, calling
-        /// hook(M_MODIFIED_BUFFER, eventId, hookDataPtr) after each; M_STOP stops it and waits for it to end.
+        /// hook(M_MODIFIED_BUFFER, digId, hookDataPtr) after each; M_STOP stops it and waits for it to end.
         /// </summary>
         public static void MdigProcess(MIL_ID digId, MIL_ID[] bufArray, long bufCount, long operation, long opFlag,
             MIL_DIG_HOOK_FUNCTION_PTR hook, IntPtr hookDataPtr)
@@ -560,77 +501,32 @@ namespace Matrox.MatroxImagingLibrary
                 StopProcess(digId);
                 return;
             }
-            if (operation != M_START)
-            {
-                throw new NotSupportedException($"MdigProcess: operation {operation} is not supported.");
-            }
-
-            var count = (int)Math.Min(bufCount, bufArray?.Length ?? 0);
-            if (count <= 0)
-            {
-                throw new ArgumentException("MdigProcess: no buffers.");
-            }
-            var bufs = bufArray.Take(count).ToArray();
 
             lock (_Lock)
             {
                 var dig = GetDig(digId);
-                if (dig.ProcessThread != null)
-                {
-                    throw new InvalidOperationException($"MdigProcess: digitizer {digId} is already processing.");
-                }
-
                 var stop = new ManualResetEvent(false);
-                var eventId = NewId();
-                _Events[eventId] = M_NULL;
                 dig.StopEvent = stop;
-                dig.EventId = eventId;
                 dig.ProcessThread = new Thread(() =>
                 {
-                    int index = 0;
-                    while (!stop.WaitOne(FrameInterval_Ms))
+                    for (long index = 0; !stop.WaitOne(FrameInterval_Ms); index = (index + 1) % bufCount)
                     {
-                        var bufId = bufs[index];
-                        index = (index + 1) % bufs.Length;
                         lock (_Lock)
                         {
-                            if (!_Bufs.TryGetValue(bufId, out var buf))
+                            if (!_Bufs.TryGetValue(bufArray[index], out var buf))
                             {
                                 continue;
                             }
                             WriteFrame(dig, buf);
-                            _Events[eventId] = bufId;
                         }
-                        hook?.Invoke(M_MODIFIED_BUFFER, eventId, hookDataPtr);
+                        hook(M_MODIFIED_BUFFER, digId, hookDataPtr);
                     }
                 })
-                { IsBackground = true, Name = $"MdigProcess {digId}" };
+                { IsBackground = true };
                 dig.ProcessThread.Start();
             }
         }
 
-        public static MIL_ID MdigGetHookInfo(MIL_ID eventId, long infoType, ref MIL_ID value)
-        {
-            if (infoType != M_MODIFIED_BUFFER + M_BUFFER_ID)
-            {
-                throw new NotSupportedException($"MdigGetHookInfo: info type {infoType} is not supported.");
-            }
-
-            lock (_Lock)
-            {
-                if (!_Events.TryGetValue(eventId, out var bufId))
-                {
-                    throw new ArgumentException($"MdigGetHookInfo: {eventId} is not a hook event.");
-                }
-                value = bufId;
-                return value;
-            }
-        }
-
-        /// <summary>
-        /// Stops the processing thread and waits for it, unless called from the hook itself; the wait is
-        /// bounded so a hook blocked on the caller's lock cannot hang the caller for ever.
-        /// </summary>
         private static void StopProcess(MIL_ID digId)
         {
             Thread thread;
@@ -638,19 +534,10 @@ namespace Matrox.MatroxImagingLibrary
             {
                 var dig = GetDig(digId);
                 thread = dig.ProcessThread;
-                if (thread == null)
-                {
-                    return;
-                }
-                dig.StopEvent.Set();
                 dig.ProcessThread = null;
-                _Events.Remove(dig.EventId);
+                dig.StopEvent?.Set();
             }
-
-            if (thread != Thread.CurrentThread)
-            {
-                thread.Join(StopTimeout_Ms);
-            }
+            thread?.Join();
         }
 
         private static void WriteFrame(Dig dig, Buf buf)
@@ -679,6 +566,23 @@ namespace Matrox.MatroxImagingLibrary
             }
         }
 
+        /// <summary>
+        /// The bitmap's pixels as 32-bit ARGB, row-major.
+        /// </summary>
+        private static int[] ReadArgb(Bitmap bitmap)
+        {
+            int w = bitmap.Width;
+            int h = bitmap.Height;
+            var argb = new int[w * h];
+            var bits = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            for (int y = 0; y < h; y++)
+            {
+                Marshal.Copy(bits.Scan0 + y * bits.Stride, argb, y * w, w);
+            }
+            bitmap.UnlockBits(bits);
+            return argb;
+        }
+
         private static Buf GetBuf(MIL_ID bufId)
         {
             if (!_Bufs.TryGetValue(bufId, out var buf))
@@ -695,14 +599,6 @@ namespace Matrox.MatroxImagingLibrary
                 throw new ArgumentException($"MIL digitizer {digId} is not allocated.");
             }
             return dig;
-        }
-
-        private static void CheckLength(Buf buf, byte[] data, string func)
-        {
-            if (data == null || data.Length < buf.Width * buf.Height)
-            {
-                throw new ArgumentException($"{func}: the array must hold {buf.Width} x {buf.Height} bytes.");
-            }
         }
 
         private static byte[] ReadPixels(Buf buf)

@@ -96,15 +96,7 @@ namespace MilCommon
         #region Allocation
         public int AllocOriginalImage(CamConfig camConfig, ref MIL_ID image)
         {
-            try
-            {
-                image = AllocImage(camConfig, camConfig.ImageSize.Width, camConfig.ImageSize.Height);
-                return ResultCode.OK;
-            }
-            catch (Exception)
-            {
-                return ResultFailed;
-            }
+            return AllocImage(camConfig, new Size(camConfig.ImageSize.Width, camConfig.ImageSize.Height), ref image);
         }
 
         /// <summary>
@@ -112,30 +104,12 @@ namespace MilCommon
         /// </summary>
         public int AllocFilteredImage(CamConfig camConfig, ref MIL_ID image)
         {
-            try
-            {
-                var size = GetFilteredSize(camConfig);
-                image = AllocImage(camConfig, size.Width, size.Height);
-                return ResultCode.OK;
-            }
-            catch (Exception)
-            {
-                return ResultFailed;
-            }
+            return AllocImage(camConfig, GetFilteredSize(camConfig), ref image);
         }
 
         public int AllocCroppedImage(CamConfig camConfig, ref MIL_ID image)
         {
-            try
-            {
-                var size = GetCropSize(camConfig);
-                image = AllocImage(camConfig, size.Width, size.Height);
-                return ResultCode.OK;
-            }
-            catch (Exception)
-            {
-                return ResultFailed;
-            }
+            return AllocImage(camConfig, GetCropSize(camConfig), ref image);
         }
 
         /// <summary>
@@ -144,24 +118,21 @@ namespace MilCommon
         /// </summary>
         public int AllocProcImages(CamConfig camConfig, int count, ref object[] images)
         {
-            try
+            if (images == null || images.Length < count)
             {
-                if (images == null || images.Length < count)
-                {
-                    images = new object[count];
-                }
+                images = new object[count];
+            }
 
-                var size = GetCropSize(camConfig);
-                for (int i = 0; i < count; i++)
-                {
-                    images[i] = AllocImage(camConfig, size.Width, size.Height);
-                }
-                return ResultCode.OK;
-            }
-            catch (Exception)
+            for (int i = 0; i < count; i++)
             {
-                return ResultFailed;
+                var image = MIL.M_NULL;
+                if (AllocCroppedImage(camConfig, ref image) != ResultCode.OK)
+                {
+                    return ResultFailed;
+                }
+                images[i] = image;
             }
+            return ResultCode.OK;
         }
 
         /// <summary>
@@ -169,19 +140,14 @@ namespace MilCommon
         /// </summary>
         public int AllocParentImage(CamConfig camConfig, ref object parent)
         {
-            try
-            {
-                var size = GetCropSize(camConfig);
-                var rowCols = camConfig.ChildImage.ChildBufRowCols;
-                var cols = rowCols.Count > 0 ? rowCols.Max(m => m.Col) + 1 : 1;
-                var rows = rowCols.Count > 0 ? rowCols.Max(m => m.Row) + 1 : 1;
-                parent = AllocImage(camConfig, size.Width * cols, size.Height * rows);
-                return ResultCode.OK;
-            }
-            catch (Exception)
-            {
-                return ResultFailed;
-            }
+            var size = GetCropSize(camConfig);
+            var rowCols = camConfig.ChildImage.ChildBufRowCols;
+            var cols = rowCols.Count > 0 ? rowCols.Max(m => m.Col) + 1 : 1;
+            var rows = rowCols.Count > 0 ? rowCols.Max(m => m.Row) + 1 : 1;
+            var image = MIL.M_NULL;
+            var ret = AllocImage(camConfig, new Size(size.Width * cols, size.Height * rows), ref image);
+            parent = image;
+            return ret;
         }
 
         /// <summary>
@@ -391,12 +357,21 @@ namespace MilCommon
             return roi == null || roi.Width == 0 || roi.Height == 0 ? GetFilteredSize(camConfig) : new Size(roi.Width, roi.Height);
         }
 
-        private MIL_ID AllocImage(CamConfig camConfig, int width, int height)
+        /// <summary>
+        /// An 8-bit buffer of that size on the camera's system.
+        /// </summary>
+        private int AllocImage(CamConfig camConfig, Size size, ref MIL_ID image)
         {
-            var image = MIL.M_NULL;
-            var sys = GetSystem(camConfig.CamConnConfig.BoardType, camConfig.CamConnConfig.BoardSlotPos);
-            MIL.MbufAlloc2d(sys, width, height, 8 + MIL.M_UNSIGNED, MIL.M_DEFAULT, ref image);
-            return image;
+            try
+            {
+                var sys = GetSystem(camConfig.CamConnConfig.BoardType, camConfig.CamConnConfig.BoardSlotPos);
+                MIL.MbufAlloc2d(sys, size.Width, size.Height, 8 + MIL.M_UNSIGNED, MIL.M_DEFAULT, ref image);
+                return ResultCode.OK;
+            }
+            catch (Exception)
+            {
+                return ResultFailed;
+            }
         }
         #endregion Size
     }
