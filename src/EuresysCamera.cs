@@ -1314,9 +1314,11 @@ namespace MilCamera
                 {
                     SetExposure((i + 1) * 5);
 
-                    GrabSync(_MilCameraDisplay, ref tempImg);
+                    // GrabSync hands back the camera's own buffer, so tempImg stays the clone to free.
+                    object grabbed = tempImg;
+                    GrabSync(_MilCameraDisplay, ref grabbed);
 
-                    MilEnvironment.CopyImage((MIL_ID)tempImg, (MIL_ID)_ProcImages[i]);
+                    MilEnvironment.CopyImage((MIL_ID)grabbed, (MIL_ID)_ProcImages[i]);
                 }
 
                 // The child images are views of the parent, so the parent shows every child.

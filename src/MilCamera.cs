@@ -130,8 +130,12 @@ namespace MilCamera
         {
             try
             {
-                var system = MilEnvironment.Instance.GetSystem(CamConfig.CamConnConfig.BoardType, CamConfig.CamConnConfig.BoardSlotPos);
-                MIL.MdigAlloc(system, CamConfig.CamConnConfig.BoardPortPos, CamConfig.CamConnConfig.ConnFilePath, MIL.M_DEFAULT, ref _Digitizer);
+                // Kept from an activation that stopped later on, and freed by Deactivate.
+                if (_Digitizer == MIL.M_NULL)
+                {
+                    var system = MilEnvironment.Instance.GetSystem(CamConfig.CamConnConfig.BoardType, CamConfig.CamConnConfig.BoardSlotPos);
+                    MIL.MdigAlloc(system, CamConfig.CamConnConfig.BoardPortPos, CamConfig.CamConnConfig.ConnFilePath, MIL.M_DEFAULT, ref _Digitizer);
+                }
 
                 if (_Digitizer == MIL.M_NULL)
                 {
@@ -610,9 +614,9 @@ namespace MilCamera
                 SetDisplay(cameraDisplay);
 
                 _FlyingIdx = 0;
-                _IsFlyingRunning = true;
 
                 StartMdigProcess();
+                _IsFlyingRunning = true;
             }
             catch (Exception err)
             {
@@ -718,9 +722,11 @@ namespace MilCamera
                 {
                     SetExposure((i + 1) * 5);
 
-                    GrabSync(_MilCameraDisplay, ref tempImg);
+                    // GrabSync hands back the camera's own buffer, so tempImg stays the clone to free.
+                    object grabbed = tempImg;
+                    GrabSync(_MilCameraDisplay, ref grabbed);
 
-                    MilEnvironment.CopyImage((MIL_ID)tempImg, (MIL_ID)_ProcImages[i]);
+                    MilEnvironment.CopyImage((MIL_ID)grabbed, (MIL_ID)_ProcImages[i]);
                 }
 
                 // The child images are views of the parent, so the parent shows every child.
