@@ -837,6 +837,7 @@ namespace MilCamera
 
             MilEnvironment.ClearImage(image);
             MilEnvironment.ClearImage(_OriginalImage);
+            SetHookCompletedByExtTrig(false);
 
             return GetGrabImage(ref image, true);
         }
@@ -906,6 +907,8 @@ namespace MilCamera
         {
             try
             {
+                // The original image was just cleared: wait for the next frame.
+                SetHookCompleted(false);
                 return GetGrabImage(ref image, false);
             }
             catch (Exception err)
