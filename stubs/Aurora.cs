@@ -90,10 +90,7 @@ namespace Aurora.Api
     {
         public TactTimeChecker(string module)
         {
-            Module = module;
         }
-
-        public string Module { get; }
     }
 
     public interface IDeviceConfig
@@ -102,11 +99,7 @@ namespace Aurora.Api
 
     public interface IDevice
     {
-        string DeviceId { get; }
         IDeviceConfig Config { get; set; }
-        bool IsActivated { get; }
-        int Activate();
-        int Deactivate();
     }
 
     public interface IDeviceRegistry

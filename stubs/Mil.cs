@@ -93,7 +93,6 @@ namespace Matrox.MatroxImagingLibrary
 
         private static readonly object _Lock = new object();
         private static long _NextId = 0;
-        private static readonly HashSet<long> _Systems = new HashSet<long>();
         private static readonly Dictionary<long, Buf> _Bufs = new Dictionary<long, Buf>();
         private static readonly Dictionary<long, Dig> _Digs = new Dictionary<long, Dig>();
         private static readonly Dictionary<long, PointF> _FontScales = new Dictionary<long, PointF>();
@@ -103,12 +102,8 @@ namespace Matrox.MatroxImagingLibrary
         #region System
         public static MIL_ID MsysAlloc(string systemDescriptor, long systemNum, long initFlag, ref MIL_ID sysId)
         {
-            lock (_Lock)
-            {
-                sysId = NewId();
-                _Systems.Add(sysId);
-                return sysId;
-            }
+            sysId = NewId();
+            return sysId;
         }
         #endregion System
 

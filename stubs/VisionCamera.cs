@@ -169,11 +169,9 @@ namespace VisionCommon
     {
         protected ImgToolBase(eCamId camId, CamConfig camConfig)
         {
-            CamId = camId;
             CamConfig = camConfig;
         }
 
-        public eCamId CamId { get; }
         public CamConfig CamConfig { get; }
 
         public bool IsFlipEnabled() => CamConfig.FlipAndRotation.ImageFlip != eImageFlip.None;
