@@ -218,27 +218,37 @@ namespace Aurora.Api
         }
     }
 
-    public class ModelManager
+    /// <summary>
+    /// Items by owner (a model or a recipe) and key, as the host fills them.
+    /// </summary>
+    public abstract class ItemStore
     {
-        private readonly Dictionary<string, Dictionary<string, object>> _Models = new Dictionary<string, Dictionary<string, object>>();
+        private readonly Dictionary<string, Dictionary<string, object>> _Items = new Dictionary<string, Dictionary<string, object>>();
 
-        public IEnumerable<string> Models() => _Models.Keys.ToList();
+        protected IEnumerable<string> Owners() => _Items.Keys.ToList();
 
-        public object ModelItem(string model, string key)
+        protected object Item(string owner, string key)
         {
-            return _Models.TryGetValue(model, out var items) && items.TryGetValue(key, out var item) ? item : null;
+            return _Items.TryGetValue(owner, out var items) && items.TryGetValue(key, out var item) ? item : null;
         }
 
-        public void SetModelItem(string model, string key, object item)
+        protected void SetItem(string owner, string key, object item)
         {
-            if (!_Models.ContainsKey(model))
+            if (!_Items.ContainsKey(owner))
             {
-                _Models[model] = new Dictionary<string, object>();
+                _Items[owner] = new Dictionary<string, object>();
             }
-            _Models[model][key] = item;
+            _Items[owner][key] = item;
         }
 
-        public void Clear() => _Models.Clear();
+        public void Clear() => _Items.Clear();
+    }
+
+    public class ModelManager : ItemStore
+    {
+        public IEnumerable<string> Models() => Owners();
+        public object ModelItem(string model, string key) => Item(model, key);
+        public void SetModelItem(string model, string key, object item) => SetItem(model, key, item);
     }
 
     public interface IIngredient
@@ -275,27 +285,11 @@ namespace Aurora.Api
         public string Id { get; set; }
     }
 
-    public class RecipeManager
+    public class RecipeManager : ItemStore
     {
-        private readonly Dictionary<string, Dictionary<string, object>> _Recipes = new Dictionary<string, Dictionary<string, object>>();
-
-        public IEnumerable<RecipeInfo> Recipes() => _Recipes.Keys.Select(m => new RecipeInfo { Id = m }).ToList();
-
-        public object RecipeItem(string id, string key)
-        {
-            return _Recipes.TryGetValue(id, out var items) && items.TryGetValue(key, out var item) ? item : null;
-        }
-
-        public void SetRecipeItem(string id, string key, object item)
-        {
-            if (!_Recipes.ContainsKey(id))
-            {
-                _Recipes[id] = new Dictionary<string, object>();
-            }
-            _Recipes[id][key] = item;
-        }
-
-        public void Clear() => _Recipes.Clear();
+        public IEnumerable<RecipeInfo> Recipes() => Owners().Select(m => new RecipeInfo { Id = m }).ToList();
+        public object RecipeItem(string id, string key) => Item(id, key);
+        public void SetRecipeItem(string id, string key, object item) => SetItem(id, key, item);
     }
 }
 
