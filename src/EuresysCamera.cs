@@ -118,6 +118,7 @@ namespace MilCamera
             if (ret != 0)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ImageNotAllocated);
+                Dispose();
                 return (int)eRetCode.R_NotOkCamActivateFail;
             }
 
@@ -125,6 +126,7 @@ namespace MilCamera
             if (ret != 0)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_TriggerSettingError);
+                Dispose();
                 return (int)eRetCode.R_NotOkCamActivateFail;
             }
 
@@ -132,6 +134,7 @@ namespace MilCamera
             if (ret != 0)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ExposureTimeSettingError);
+                Dispose();
                 return (int)eRetCode.R_NotOkCamActivateFail;
             }
 
@@ -1057,7 +1060,6 @@ namespace MilCamera
                 {
                     object image = _FilteredLiveImage;
                     this.GrabSync(_MilCameraDisplay, ref image);
-                    _FilteredLiveImage = (MIL_ID)image;
                     Thread.Sleep(CamConfig.LiveDelay_Ms);
                 }
             }
@@ -1147,8 +1149,8 @@ namespace MilCamera
                     SetHookCompletedByExtTrig(true);
                 }
 
-                // Flying capture runs inline here, once per delivered frame, so each hardware
-                // trigger fills the next processing buffer.
+                // Flying capture runs inline here, once per delivered frame, so while flying runs
+                // each hardware trigger fills the next processing buffer.
                 SetFlyingImage();
             }
             catch (Exception err)
@@ -1280,7 +1282,7 @@ namespace MilCamera
 
         private void SetFlyingImage()
         {
-            if (!CamConfig.TriggerMode.IsFlying)
+            if (!CamConfig.TriggerMode.IsFlying || !IsFlyingRunning())
             {
                 return;
             }

@@ -32,9 +32,10 @@ namespace MilCamera
 
                 if (EGrabberDiscovery == null)
                 {
-                    EGrabberDiscovery = new EGrabberDiscovery(EGenTL);
+                    var discovery = new EGrabberDiscovery(EGenTL);
                     _Logger.FuncI("Discovering grabbers...");
-                    EGrabberDiscovery.Discover(true);
+                    discovery.Discover(true);
+                    EGrabberDiscovery = discovery;
                     _Logger.FuncI("Discovering completed.");
                 }
 

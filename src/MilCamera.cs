@@ -103,6 +103,7 @@ namespace MilCamera
             if (ret != 0)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ImageNotAllocated);
+                Dispose();
                 return (int)eRetCode.R_NotOkCamActivateFail;
             }
 
@@ -110,6 +111,7 @@ namespace MilCamera
             if (ret != 0)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_TriggerSettingError);
+                Dispose();
                 return (int)eRetCode.R_NotOkCamActivateFail;
             }
 
@@ -117,6 +119,7 @@ namespace MilCamera
             if (ret != 0)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ExposureTimeSettingError);
+                Dispose();
                 return (int)eRetCode.R_NotOkCamActivateFail;
             }
 
@@ -130,7 +133,7 @@ namespace MilCamera
         {
             try
             {
-                // Kept from an activation that stopped later on, and freed by Deactivate.
+                // Kept from an activation that stopped before its buffers were allocated; freed by Deactivate.
                 if (_Digitizer == MIL.M_NULL)
                 {
                     var system = MilEnvironment.Instance.GetSystem(CamConfig.CamConnConfig.BoardType, CamConfig.CamConnConfig.BoardSlotPos);

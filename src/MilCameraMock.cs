@@ -369,14 +369,14 @@ namespace MilCamera
                             {
                                 _DummyImgCounter = 0;
                             }
+
+                            // Runs after _OriginalImage has been freed, so FlipAndRotateImage inside
+                            // it logs the null image and skips, and the crop reuses the buffer already
+                            // produced.
+                            SetFlyingImage();
+
+                            SetDisplayImage();
                         }
-
-                        // Runs after _OriginalImage has been freed, so FlipAndRotateImage inside
-                        // it logs the null image and skips, and the crop reuses the buffer already
-                        // produced.
-                        SetFlyingImage();
-
-                        SetDisplayImage();
 
                         return ResultCode.OK;
                     }
@@ -469,7 +469,7 @@ namespace MilCamera
 
         private void SetFlyingImage()
         {
-            if (!CamConfig.TriggerMode.IsFlying)
+            if (!CamConfig.TriggerMode.IsFlying || !IsFlyingRunning())
             {
                 return;
             }

@@ -132,7 +132,8 @@ namespace MilCamera.Tests
         [Fact]
         public void SoftwareTrigger_GrabsNewestFrame_DeactivateReleasesGrabber()
         {
-            var agent = Active(Software, out var cam);
+            // A crop ROI, so the live loop's filtered and cropped buffers differ.
+            var agent = Active(Software, out var cam, c => c.CropRoi = new CropRoi { X = 8, Width = 32, Height = 48 });
             var display = new TestDisplay();
             object image = null;
             var live = LiveRunsUntilStop(cam);
