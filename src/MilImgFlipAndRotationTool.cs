@@ -1,4 +1,5 @@
 using Aurora.Api;
+using Matrox.MatroxImagingLibrary;
 using MilCommon;
 using System;
 using VisionCommon;
@@ -15,11 +16,10 @@ namespace MilCamera
 
         public MilImgFlipAndRotationTool(eCamId camId, CamConfig camConfig) : base(camId, camConfig)
         {
-            _Logger = new Aurora.Api.Logger($"MilImgFlipAndRotationTool[{camId}]");
+            _Logger = new Logger($"MilImgFlipAndRotationTool[{camId}]");
         }
 
-        public void FlipAndRotation(Matrox.MatroxImagingLibrary.MIL_ID srcImage, 
-            ref Matrox.MatroxImagingLibrary.MIL_ID filteredImage)
+        public void FlipAndRotation(MIL_ID srcImage, ref MIL_ID filteredImage)
         {
             try
             {
@@ -51,16 +51,16 @@ namespace MilCamera
             }
         }
 
-        private void ApplyFlip(Matrox.MatroxImagingLibrary.MIL_ID image, ref Matrox.MatroxImagingLibrary.MIL_ID flipedImage)
+        private void ApplyFlip(MIL_ID image, ref MIL_ID flippedImage)
         {
             try
             {
                 // Updown maps to a vertical flip; every other value, including none, gives a
                 // horizontal flip.
                 var flipType = CamConfig.FlipAndRotation.ImageFlip.Equals(eImageFlip.Updown) ?
-                                                Matrox.MatroxImagingLibrary.MIL.M_FLIP_VERTICAL : Matrox.MatroxImagingLibrary.MIL.M_FLIP_HORIZONTAL;
+                                                MIL.M_FLIP_VERTICAL : MIL.M_FLIP_HORIZONTAL;
 
-                Matrox.MatroxImagingLibrary.MIL.MimFlip(image, flipedImage, flipType, Matrox.MatroxImagingLibrary.MIL.M_DEFAULT);
+                MIL.MimFlip(image, flippedImage, flipType, MIL.M_DEFAULT);
             }
             catch (Exception ex)
             {
@@ -68,7 +68,7 @@ namespace MilCamera
             }
         }
 
-        private void ApplyRotation(Matrox.MatroxImagingLibrary.MIL_ID image, ref Matrox.MatroxImagingLibrary.MIL_ID rotatedImage)
+        private void ApplyRotation(MIL_ID image, ref MIL_ID rotatedImage)
         {
             try
             {
@@ -78,11 +78,11 @@ namespace MilCamera
                 // clockwise.
                 double angle = (int)CamConfig.FlipAndRotation.ImageRotation + CamConfig.FlipAndRotation.ImageRotationOffset;
 
-                Matrox.MatroxImagingLibrary.MIL.MimRotate(image, rotatedImage, angle * sign, // Rotation Angle - In Degrees
-                            Matrox.MatroxImagingLibrary.MIL.M_DEFAULT,              // Input X Center Position - Default: Image Buffer X Center
-                            Matrox.MatroxImagingLibrary.MIL.M_DEFAULT,              // Input Y Center Position - Default: Image Buffer Y Center
-                            Matrox.MatroxImagingLibrary.MIL.M_DEFAULT,              // Output X Center Position - Default: Image Buffer X Center
-                            Matrox.MatroxImagingLibrary.MIL.M_DEFAULT,              // Output Y Center Position - Default: Image Buffer Y Center
+                MIL.MimRotate(image, rotatedImage, angle * sign, // Rotation Angle - In Degrees
+                            MIL.M_DEFAULT,                                          // Input X Center Position - Default: Image Buffer X Center
+                            MIL.M_DEFAULT,                                          // Input Y Center Position - Default: Image Buffer Y Center
+                            MIL.M_DEFAULT,                                          // Output X Center Position - Default: Image Buffer X Center
+                            MIL.M_DEFAULT,                                          // Output Y Center Position - Default: Image Buffer Y Center
                             192L);                                                  // Interpolation Mode
             }
             catch (Exception ex)
