@@ -68,7 +68,7 @@ namespace MilCamera
             if (IsActivated)
             {
                 LOG.FuncI("Already Activated!");
-                return 0;
+                return (int)eRetCode.R_Ok;
             }
 
             CamConfig = config as CamConfig;
@@ -77,7 +77,7 @@ namespace MilCamera
             _MilImgFlipAndRotationTool = new MilImgFlipAndRotationTool(camId, CamConfig);
 
             var ret = Init();
-            if (ret == 0)
+            if (ret == (int)eRetCode.R_Ok)
             {
                 CheckImageBufferRotationChanged();
             }
@@ -94,14 +94,14 @@ namespace MilCamera
             MilEnvironment.Instance.AllocSys(CamConfig.CamConnConfig.BoardType, CamConfig.CamConnConfig.BoardSlotPos);
 
             var ret = InitDigitizer();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_DigitizerInitError);
                 return (int)eRetCode.R_NotOkCamActivateFail;
             }
 
             ret = SetImageSize();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ImageSizeSettingError);
                 return (int)eRetCode.R_NotOkCamActivateFail;
@@ -115,7 +115,7 @@ namespace MilCamera
             }
 
             ret = AllocImages();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ImageNotAllocated);
                 Dispose();
@@ -123,7 +123,7 @@ namespace MilCamera
             }
 
             ret = SetTrigger();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_TriggerSettingError);
                 Dispose();
@@ -131,7 +131,7 @@ namespace MilCamera
             }
 
             ret = SetExposureTimeFromConfig();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ExposureTimeSettingError);
                 Dispose();
@@ -140,7 +140,7 @@ namespace MilCamera
 
             StartStream();
 
-            return 0;
+            return (int)eRetCode.R_Ok;
         }
 
         private int InitDigitizer()

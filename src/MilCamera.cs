@@ -54,7 +54,7 @@ namespace MilCamera
             if (IsActivated)
             {
                 LOG.FuncI("Already Activated!");
-                return 0;
+                return (int)eRetCode.R_Ok;
             }
 
             CamConfig = config as CamConfig;
@@ -63,7 +63,7 @@ namespace MilCamera
             _MilImgFlipAndRotationTool = new MilImgFlipAndRotationTool(camId, CamConfig);
 
             var ret = Init();
-            if (ret == 0)
+            if (ret == (int)eRetCode.R_Ok)
             {
                 CheckImageBufferRotationChanged();
             }
@@ -79,14 +79,14 @@ namespace MilCamera
             MilEnvironment.Instance.AllocSys(CamConfig.CamConnConfig.BoardType, CamConfig.CamConnConfig.BoardSlotPos);
 
             var ret = InitDigitizer();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_DigitizerInitError);
                 return (int)eRetCode.R_NotOkCamActivateFail;
             }
 
             ret = SetImageSize();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ImageSizeSettingError);
                 return (int)eRetCode.R_NotOkCamActivateFail;
@@ -100,7 +100,7 @@ namespace MilCamera
             }
 
             ret = AllocImages();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ImageNotAllocated);
                 Dispose();
@@ -108,7 +108,7 @@ namespace MilCamera
             }
 
             ret = SetTrigger();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_TriggerSettingError);
                 Dispose();
@@ -116,14 +116,14 @@ namespace MilCamera
             }
 
             ret = SetExposureTimeFromConfig();
-            if (ret != 0)
+            if (ret != (int)eRetCode.R_Ok)
             {
                 MessageBoxUtil.ShowMessageBoxError(Resources.StrTokens.MSG_E_ExposureTimeSettingError);
                 Dispose();
                 return (int)eRetCode.R_NotOkCamActivateFail;
             }
 
-            return 0;
+            return (int)eRetCode.R_Ok;
         }
 
         /// <summary>
