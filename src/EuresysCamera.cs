@@ -836,7 +836,7 @@ namespace MilCamera
 
         public override int GetGrabImageFromBuffer(ICameraDisplay cameraDisplay, ref object image)
         {
-            SetDisplay(cameraDisplay as IMilCameraDisplay);
+            SetDisplay(cameraDisplay);
 
             MilEnvironment.ClearImage(image);
             MilEnvironment.ClearImage(_OriginalImage);
@@ -847,7 +847,7 @@ namespace MilCamera
 
         public override int GrabSync(ICameraDisplay cameraDisplay, ref object image)
         {
-            SetDisplay(cameraDisplay as IMilCameraDisplay);
+            SetDisplay(cameraDisplay);
 
             MilEnvironment.ClearImage(image);
             MilEnvironment.ClearImage(_OriginalImage);
@@ -929,7 +929,7 @@ namespace MilCamera
         private void ClearBuffers()
         {
             var bufferCount = (int)_eGrabber.Stream.GetInfo<ulong>(STREAM_INFO_CMD.STREAM_INFO_NUM_AWAIT_DELIVERY);
-            while (Convert.ToBoolean(bufferCount)) // bufferCount != 0
+            while (bufferCount != 0)
             {
                 using (var buffer = new ScopedBuffer(_eGrabber, 10))
                 {

@@ -34,7 +34,7 @@ namespace MilCamera
             // image at the configured size.
             if (_CamDev != null && _CamDev.IsActivated)
             {
-                return _CamDev?.CloneImageBuffer();
+                return _CamDev.CloneImageBuffer();
             }
             else
             {
@@ -172,7 +172,7 @@ namespace MilCamera
             // The live button state is updated before the device is told to stop.
             CamLiveBtnManager.SetVisibilityAsLiveStop(_FovInfo);
             _Logger.I("Stop Live.");
-            _CamDev?.StopLive();
+            _CamDev.StopLive();
         }
 
         public override bool IsLiveRunning()

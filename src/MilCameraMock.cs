@@ -325,7 +325,7 @@ namespace MilCamera
 
         public override int GrabSync(ICameraDisplay cameraDisplay, ref object image)
         {
-            SetDisplay(cameraDisplay as IMilCameraDisplay);
+            SetDisplay(cameraDisplay);
             MilEnvironment.ClearImage(image);
             MilEnvironment.ClearImage(_OriginalImage);
             // An empty list or a path deleted since loading both end in ResultFailed, and the
@@ -542,7 +542,7 @@ namespace MilCamera
             var offset = 60;
             var x = imageCenter.X - offset;
             // Text is placed 60 px left of centre and 90 px (60 × 1.5) above the bottom edge.
-            var y = (float)(imageSize.Height - (offset * 1.5f));
+            var y = imageSize.Height - (offset * 1.5f);
 
             // The font scale is a global MIL default, so it is set back to 1 after drawing to
             // avoid enlarging text drawn elsewhere.
@@ -570,9 +570,7 @@ namespace MilCamera
 
         private void FlipAndRotateImage()
         {
-            var image = _OriginalImage;
-
-            if (image == MIL.M_NULL)
+            if (_OriginalImage == MIL.M_NULL)
             {
                 LOG.FuncE("_OriginalImage is null.");
                 return;
