@@ -295,7 +295,7 @@ namespace MilCamera
             }
 
             // x86_64
-            EuresysGrabberManager.CtiPath = string.Format("C:\\\\Program Files\\\\Euresys\\\\eGrabber\\\\cti\\\\x86_64\\\\{0}", fileName);
+            EuresysGrabberManager.CtiPath = string.Format("C:\\Program Files\\Euresys\\eGrabber\\cti\\x86_64\\{0}", fileName);
         }
 
         /// <summary>
