@@ -187,7 +187,7 @@ namespace MilCamera
         /// </summary>
         private static CameraBase GetCameraFromMachine(eCamModel camModel, string deviceId, Assembly callingAssembly)
         {
-            var csType = typeof(CameraBase);
+            var cameraBaseType = typeof(CameraBase);
 
             string camClsName = camModel.ToString();
             var machineTypes = callingAssembly.GetExportedTypes();
@@ -197,12 +197,12 @@ namespace MilCamera
                 // The match is on the simple type name equal to the enum member name, and the type
                 // must derive from CameraBase. The first match found is used.
                 if (camClsName == m.Name &&
-                    csType.IsAssignableFrom(m))
+                    cameraBaseType.IsAssignableFrom(m))
                 {
                     // The matched type must have a public constructor taking a single string.
-                    // Otherwise machineConst is null and Invoke throws.
-                    var machineConst = m.GetConstructor(new Type[] { typeof(string) });
-                    return (CameraBase)machineConst.Invoke(new object[] { deviceId });
+                    // Otherwise machineConstructor is null and Invoke throws.
+                    var machineConstructor = m.GetConstructor(new Type[] { typeof(string) });
+                    return (CameraBase)machineConstructor.Invoke(new object[] { deviceId });
                 }
             }
             return null;
